@@ -33,6 +33,55 @@ namespace CarAPIUtilities
             DetachDevices();
         }
 
+        // Method to open a diagnostics device of the given type
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool OpenDevice(CarAPILib.DeviceType deviceType, string deviceName, string deviceParameter)
+        {
+            bool attached = false;
+
+            // each device type has its own attach method
+            switch (deviceType)
+            {
+                case CarAPILib.DeviceType.cdtMSCAN:
+                    attached = AttachMSCAN(deviceName, deviceParameter);
+                    break;
+                case CarAPILib.DeviceType.cdtESPAR:
+                    attached = AttachESPAR(deviceName, deviceParameter);
+                    break;
+                case CarAPILib.DeviceType.cdtJ2534Drivers:
+                    attached = AttachELM327(deviceName, deviceParameter);
+                    break;
+                case CarAPILib.DeviceType.cdtDiSco2Script:
+                    attached = AttachDiSco2MS(deviceName, deviceParameter);
+                    break;
+                case CarAPILib.DeviceType.cdtMSCANDLL:
+                    attached = AttachMSCANDLL(deviceName, deviceParameter);
+                    break;
+            }
+
+            if (!attached)
+            {
+                return false;
+            }
+
+            // attach managers to the opened device
+            powerManagment.AttachDevice(diagDevice);
+            protocolManager.AttachDevice(diagDevice);
+
+            return true;
+        }
+
+        // Method to detach the managers from the diagnostics device
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void DetachManagers()
+        {
+            // detach power management
+            powerManagment.DetachDevice();
+
+            // detach protocol manager
+            protocolManager.DetachDevice();
+        }
+
         // Method to detach the diagnostics devices
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void DetachDevices()

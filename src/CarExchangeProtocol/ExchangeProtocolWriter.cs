@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using AaVYbC7gFWd2pUG0Cw;
 using CarAPILib;
 using CarExchangeStorageLib;
-using ECUConfiguratorLib;
 using LLaEp3G7KmkMVMAFOx;
 using ML2Mini.Properties;
 using System.Diagnostics;
@@ -28,7 +27,7 @@ namespace CarExchangeProtocol
             Config = 131
         }
 
-        private ExchangeTransport transport;
+        private ExchangeTransport transport = new ExchangeTransport();
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public override string GetProtocolData()
@@ -99,6 +98,20 @@ namespace CarExchangeProtocol
                 return false;
             }
             return WriteConfigBlock(storage);
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private bool GXP1umqLh2(IExchangeStorage storage, ExchangeChannel channel, double timeout)
+        {
+            // The area's erase: one request carrying the channel byte, answered with the same byte,
+            // whose script event waits up to timeout.
+            if (!transport.uvVIdQWXNh(storage, 0x31, new byte[] { (byte)channel }, new byte[] { (byte)channel }, true))
+            {
+                return false;
+            }
+            IScriptableExchangeData item = (IScriptableExchangeData)storage.get_Items(storage.count - 1u);
+            item.SetScriptEventByName(StringLookup.GgJIlRi7fo(2918), StringLookup.GgJIlRi7fo(2946) + timeout + StringLookup.GgJIlRi7fo(3040));
+            return true;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -7,13 +7,15 @@ namespace EcuFlash
     using System;
     using System.Collections.Generic;
     using System.Diagnostics;
+    using AaVYbC7gFWd2pUG0Cw;
     using CarExchangeStorageLib; //Used for IExchangeStorage
+    using LLaEp3G7KmkMVMAFOx;
 
     #endregion
 
     class EcuFlashProtocol : ML2Mini.ECUHelper
     {
-        ExchangeTransport transport;
+        ExchangeTransport transport = new ExchangeTransport();
 
         #region methods
         public override string GetProtocolData()

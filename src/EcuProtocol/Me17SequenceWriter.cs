@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using AaVYbC7gFWd2pUG0Cw;
 using ML2Mini;
 using ML2Mini.Properties;
 using CarExchangeStorageLib;
@@ -10,6 +11,8 @@ namespace EcuProtocol
 {
     internal partial class Me17SequenceWriter : ECUHelper
     {
+        private readonly ExchangeTransport transport = new ExchangeTransport();
+
         /// <summary>
         /// The protocol description comes from embedded resources rather than being built here.
         /// </summary>
@@ -239,6 +242,58 @@ namespace EcuProtocol
             return true;
         }
 
+        /// <summary>
+        /// Checks the written region against the CRC-32 of its image bytes, as
+        /// EcuFlashProtocol.VerifyRange does. The check request is scriptable when verifyOption is
+        /// set, and the closing request waits up to timeout.
+        /// </summary>
+        private bool VerifyRegion(IExchangeStorage storage, uint startAddress, uint endAddress, byte[] data, uint offset, bool verifyOption, double timeout)
+        {
+            if (!IsAddressRangeAllowed(startAddress, endAddress))
+            {
+                return false;
+            }
+
+            // The CRC is sent most significant byte first, after the two three-byte addresses.
+            uint crc = EcuFlash.EcuFlashProtocol.ComputeCrc32(data, offset, endAddress - startAddress + 1u);
+            if (!AddExchange(storage, 49, new byte[]
+            {
+                1,
+                GetByte(startAddress, 2),
+                GetByte(startAddress, 1),
+                GetByte(startAddress, 0),
+                GetByte(endAddress, 2),
+                GetByte(endAddress, 1),
+                GetByte(endAddress, 0),
+                GetByte(crc, 3),
+                GetByte(crc, 2),
+                GetByte(crc, 1),
+                GetByte(crc, 0)
+            }, new byte[]
+            {
+                1
+            }, verifyOption))
+            {
+                return false;
+            }
+
+            if (!AddExchange(storage, 51, new byte[]
+            {
+                1
+            }, new byte[]
+            {
+                1
+            }, true))
+            {
+                return false;
+            }
+
+            var flasher = (IScriptableExchangeData)storage.get_Items(storage.count - 1u);
+            flasher.SetScriptEventByName(StringLookup.GgJIlRi7fo(2918), StringLookup.GgJIlRi7fo(2946) + timeout + StringLookup.GgJIlRi7fo(3040));
+            flasher.SetScriptEventByName(StringLookup.GgJIlRi7fo(3046), StringLookup.GgJIlRi7fo(3350));
+            return true;
+        }
+
         private bool TransferData(IExchangeStorage storage, uint startAddress, uint endAddress, byte[] data, uint offset, uint blockSize)
         {
             // Both ends are inclusive. For example, 2684387327 − 2684354560 + 1 = 32768 bytes.
@@ -325,47 +380,7 @@ namespace EcuProtocol
 
         private bool AddExchange(IExchangeStorage storage, byte sid, byte[] data, byte[] responseData, bool scriptable)
         {
-            // Scriptable items are wrapped so that script events can be attached to them
-            // afterwards, as EraseRegion does.
-            if (scriptable)
-            {
-                CoScriptableExchangeData item = new CoScriptableExchangeDataClass();
-                item.exchangeData = CreateExchangeData(sid, data, responseData);
-                storage.AddItem((IExchangeData)item);
-            }
-            else
-            {
-                storage.AddItem(CreateExchangeData(sid, data, responseData));
-            }
-
-            // This method always returns true. The failure paths in callers are taken only from
-            // the other checks.
-            return true;
-        }
-
-        private IExchangeData CreateExchangeData(byte sid, byte[] data, byte[] responseData)
-        {
-            CoExchangeData exchange = new CoExchangeDataClass();
-            CoKWP2000Packet request = new CoKWP2000PacketClass();
-            request.KWP2000Type = default(KWP2000Packet_PacketType);
-            request.SID = sid;
-            // With null data, the request packet is not attached to the exchange.
-            if (data != null)
-            {
-                request.data = data;
-                exchange.Request = (IPacket)request;
-            }
-
-            if (responseData == null)
-            {
-                return exchange;
-            }
-
-            // The expected reply is the positive response to this request, carrying responseData.
-            var response = (CoKWP2000Packet)request.CreateEmptyPositiveResponse();
-            response.data = responseData;
-            exchange.Response = (IPacket)response;
-            return exchange;
+            return transport.uvVIdQWXNh(storage, sid, data, responseData, scriptable);
         }
 
         private bool IsAddressRangeAllowed(uint startAddress, uint endAddress)

@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 
 using CarAPILib;
-using ScriptAPILib;
 using CarExchangeStorageLib;
 
 namespace ML2Mini
