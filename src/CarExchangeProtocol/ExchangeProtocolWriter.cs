@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using System.Windows.Forms;
 
-using AaVYbC7gFWd2pUG0Cw;
 using CarAPILib;
 using CarExchangeStorageLib;
 using LLaEp3G7KmkMVMAFOx;
@@ -105,7 +104,7 @@ namespace CarExchangeProtocol
         {
             // The area's erase: one request carrying the channel byte, answered with the same byte,
             // whose script event waits up to timeout.
-            if (!transport.uvVIdQWXNh(storage, 0x31, new byte[] { (byte)channel }, new byte[] { (byte)channel }, true))
+            if (!transport.AddExchange(storage, 0x31, new byte[] { (byte)channel }, new byte[] { (byte)channel }, true))
             {
                 return false;
             }
@@ -177,7 +176,7 @@ namespace CarExchangeProtocol
                     // CRC is stored low byte first.
                     request[request.Length - 2] = GetByte(crc, 0);
                     request[request.Length - 1] = GetByte(crc, 1);
-                    if (!transport.uvVIdQWXNh(storage, 0x34, request, new byte[] { 0x02 }, checkAnswer))
+                    if (!transport.AddExchange(storage, 0x34, request, new byte[] { 0x02 }, checkAnswer))
                     {
                         return false;
                     }
@@ -192,11 +191,11 @@ namespace CarExchangeProtocol
         {
             // Two 0x31 requests are queued in this order; the second one's answer is checked and
             // receives the script event below.
-            if (!transport.uvVIdQWXNh(storage, 0x31, new byte[] { 0x82, 0x00 }, new byte[] { 0x82, 0x01 }, false))
+            if (!transport.AddExchange(storage, 0x31, new byte[] { 0x82, 0x00 }, new byte[] { 0x82, 0x01 }, false))
             {
                 return false;
             }
-            if (!transport.uvVIdQWXNh(storage, 0x31, new byte[] { 0x82, 0x01 }, new byte[0], true))
+            if (!transport.AddExchange(storage, 0x31, new byte[] { 0x82, 0x01 }, new byte[0], true))
             {
                 return false;
             }

@@ -7,7 +7,7 @@ namespace EcuFlash
     using System;
     using System.Collections.Generic;
     using System.Diagnostics;
-    using AaVYbC7gFWd2pUG0Cw;
+    using CarExchangeProtocol;
     using CarExchangeStorageLib; //Used for IExchangeStorage
     using LLaEp3G7KmkMVMAFOx;
 
@@ -47,12 +47,12 @@ namespace EcuFlash
             if (!this.IsValidRange(from, to)) { return false; }
             // Addresses go out as three big-endian bytes, so anything above 0xFFFFFF would be cut
             // off. IsValidRange caps them far lower.
-            if (!this.transport.uvVIdQWXNh(parent, 49, new byte[] { (byte)2, GetByte(from, 2), GetByte(from, 1), GetByte(from, 0), GetByte(to, 2), GetByte(to, 1), GetByte(to, 0) }, new byte[] { (byte)2 }, true)) { return false; }
+            if (!this.transport.AddExchange(parent, 49, new byte[] { (byte)2, GetByte(from, 2), GetByte(from, 1), GetByte(from, 0), GetByte(to, 2), GetByte(to, 1), GetByte(to, 0) }, new byte[] { (byte)2 }, true)) { return false; }
             // The script event attaches to the step just appended, so it must follow the transport
             // call that added it.
             IScriptableExchangeData scriptableExchangeData = (IScriptableExchangeData)parent.get_Items(parent.count - 1);
             scriptableExchangeData.SetScriptEventByName(StringLookup.GgJIlRi7fo(2918), StringLookup.GgJIlRi7fo(2946) + timeoutMS + StringLookup.GgJIlRi7fo(3040));
-            if (!this.transport.uvVIdQWXNh(parent, 51, new byte[] { (byte)2 }, new byte[] { (byte)2 }, true)) { return false; }
+            if (!this.transport.AddExchange(parent, 51, new byte[] { (byte)2 }, new byte[] { (byte)2 }, true)) { return false; }
             scriptableExchangeData = (IScriptableExchangeData)parent.get_Items(parent.count - 1);
             scriptableExchangeData.SetScriptEventByName(StringLookup.GgJIlRi7fo(3046), StringLookup.GgJIlRi7fo(3074));
             return true;
@@ -68,7 +68,7 @@ namespace EcuFlash
             {
                 return false;
             }
-            if (!this.transport.uvVIdQWXNh(parent, 52, new byte[]
+            if (!this.transport.AddExchange(parent, 52, new byte[]
       {
         GetByte(from, 2),
         GetByte(from, 1),
@@ -86,10 +86,10 @@ namespace EcuFlash
                 uint chunkSize = Math.Min(blockSize, length - (uint)index);
                 byte[] chunk = new byte[chunkSize];
                 Array.Copy(data, index + dataFrom, chunk, 0L, chunkSize);
-                if (!this.transport.uvVIdQWXNh(parent, 54, chunk, new byte[0], false)) { return false; }
+                if (!this.transport.AddExchange(parent, 54, chunk, new byte[0], false)) { return false; }
                 index += (int)chunkSize;
             }
-            if (!this.transport.uvVIdQWXNh(parent, 55, new byte[0], new byte[0], false)) { return false; }
+            if (!this.transport.AddExchange(parent, 55, new byte[0], new byte[0], false)) { return false; }
             return true;
         }
 
@@ -100,8 +100,8 @@ namespace EcuFlash
             // data.
             uint num = ComputeCrc32(fileData, dataStart, to - from + 1U);
             // The CRC is sent most significant byte first, after the two three-byte addresses.
-            if (!this.transport.uvVIdQWXNh(parent, 49, new byte[] { (byte)1, GetByte(from, 2), GetByte(from, 1), GetByte(from, 0), GetByte(to, 2), GetByte(to, 1), GetByte(to, 0), GetByte(num, 3), GetByte(num, 2), GetByte(num, 1), GetByte(num, 0) }, new byte[] { (byte)1 }, false)) { return false; }
-            if (!this.transport.uvVIdQWXNh(parent, 51, new byte[] { (byte)1 }, new byte[] { (byte)1 }, true)) { return false; }
+            if (!this.transport.AddExchange(parent, 49, new byte[] { (byte)1, GetByte(from, 2), GetByte(from, 1), GetByte(from, 0), GetByte(to, 2), GetByte(to, 1), GetByte(to, 0), GetByte(num, 3), GetByte(num, 2), GetByte(num, 1), GetByte(num, 0) }, new byte[] { (byte)1 }, false)) { return false; }
+            if (!this.transport.AddExchange(parent, 51, new byte[] { (byte)1 }, new byte[] { (byte)1 }, true)) { return false; }
             IScriptableExchangeData scriptableExchangeData = (IScriptableExchangeData)parent.get_Items(parent.count - 1);
             scriptableExchangeData.SetScriptEventByName(StringLookup.GgJIlRi7fo(3046), StringLookup.GgJIlRi7fo(3074));
             return true;

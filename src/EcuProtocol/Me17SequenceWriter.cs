@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using AaVYbC7gFWd2pUG0Cw;
+using CarExchangeProtocol;
 using ML2Mini;
 using ML2Mini.Properties;
 using CarExchangeStorageLib;
@@ -380,7 +380,7 @@ namespace EcuProtocol
 
         private bool AddExchange(IExchangeStorage storage, byte sid, byte[] data, byte[] responseData, bool scriptable)
         {
-            return transport.uvVIdQWXNh(storage, sid, data, responseData, scriptable);
+            return transport.AddExchange(storage, sid, data, responseData, scriptable);
         }
 
         private bool IsAddressRangeAllowed(uint startAddress, uint endAddress)

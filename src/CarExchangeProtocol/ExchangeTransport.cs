@@ -1,13 +1,13 @@
 using CarExchangeStorageLib;
 
-namespace AaVYbC7gFWd2pUG0Cw
+namespace CarExchangeProtocol
 {
     /// <summary>
     /// Adds one request, with the response it expects, to an exchange storage.
     /// </summary>
     internal class ExchangeTransport
     {
-        internal bool uvVIdQWXNh(IExchangeStorage storage, byte sid, byte[] data, byte[] responseData, bool scriptable)
+        internal bool AddExchange(IExchangeStorage storage, byte sid, byte[] data, byte[] responseData, bool scriptable)
         {
             // Scriptable items are wrapped so that script events can be attached to them
             // afterwards, as EraseRegion does.
