@@ -5,7 +5,6 @@ using System.Windows.Forms;
 
 using CarAPILib;
 using CarExchangeStorageLib;
-using LLaEp3G7KmkMVMAFOx;
 using ML2Mini.Properties;
 using System.Diagnostics;
 using ML2Mini;
@@ -42,7 +41,7 @@ namespace CarExchangeProtocol
             {
                 return false;
             }
-            DialogResult answer = MessageBox.Show(StringLookup.GgJIlRi7fo(2836), StringLookup.GgJIlRi7fo(2894), MessageBoxButtons.YesNo);
+            DialogResult answer = MessageBox.Show(StringLookup.GetString(2836), StringLookup.GetString(2894), MessageBoxButtons.YesNo);
 
             // Any answer other than Yes, including closing the box, queues the program area; Yes
             // skips it and only the data area and config block are written.
@@ -109,7 +108,7 @@ namespace CarExchangeProtocol
                 return false;
             }
             IScriptableExchangeData item = (IScriptableExchangeData)storage.get_Items(storage.count - 1u);
-            item.SetScriptEventByName(StringLookup.GgJIlRi7fo(2918), StringLookup.GgJIlRi7fo(2946) + timeout + StringLookup.GgJIlRi7fo(3040));
+            item.SetScriptEventByName(StringLookup.GetString(2918), StringLookup.GetString(2946) + timeout + StringLookup.GetString(3040));
             return true;
         }
 
@@ -201,7 +200,7 @@ namespace CarExchangeProtocol
             }
             // storage.count - 1 is the item just queued by the second request above.
             IScriptableExchangeData item = (IScriptableExchangeData)storage.get_Items(storage.count - 1u);
-            item.SetScriptEventByName(StringLookup.GgJIlRi7fo(3282), StringLookup.GgJIlRi7fo(6230));
+            item.SetScriptEventByName(StringLookup.GetString(3282), StringLookup.GetString(6230));
             return true;
         }
 
@@ -219,9 +218,9 @@ namespace CarExchangeProtocol
             }
             // Script events attach to the config block request, the last item in this storage.
             item = (IScriptableExchangeData)storage.get_Items(storage.count - 1u);
-            item.SetScriptEventByName(StringLookup.GgJIlRi7fo(2918), StringLookup.GgJIlRi7fo(6280));
-            item.SetScriptEventByName(StringLookup.GgJIlRi7fo(3282), StringLookup.GgJIlRi7fo(6336));
-            item.SetScriptEventByName(StringLookup.GgJIlRi7fo(3046), StringLookup.GgJIlRi7fo(6336));
+            item.SetScriptEventByName(StringLookup.GetString(2918), StringLookup.GetString(6280));
+            item.SetScriptEventByName(StringLookup.GetString(3282), StringLookup.GetString(6336));
+            item.SetScriptEventByName(StringLookup.GetString(3046), StringLookup.GetString(6336));
             return true;
         }
 
@@ -269,7 +268,7 @@ namespace CarExchangeProtocol
             }
             if (!valid)
             {
-                Trace.WriteLine(StringLookup.GgJIlRi7fo(3150));
+                Trace.WriteLine(StringLookup.GetString(3150));
             }
             return valid;
         }
@@ -286,7 +285,7 @@ namespace CarExchangeProtocol
             // Throws rather than returning false when count exceeds the buffer.
             if (bytes.Length < count)
             {
-                throw new Exception(StringLookup.GgJIlRi7fo(6384));
+                throw new Exception(StringLookup.GetString(6384));
             }
             crc = initial;
             for (byteIndex = 0; byteIndex < count; byteIndex++)

@@ -9,7 +9,7 @@ namespace EcuFlash
     using System.Diagnostics;
     using CarExchangeProtocol;
     using CarExchangeStorageLib; //Used for IExchangeStorage
-    using LLaEp3G7KmkMVMAFOx;
+    using ML2Mini.Properties;
 
     #endregion
 
@@ -51,10 +51,10 @@ namespace EcuFlash
             // The script event attaches to the step just appended, so it must follow the transport
             // call that added it.
             IScriptableExchangeData scriptableExchangeData = (IScriptableExchangeData)parent.get_Items(parent.count - 1);
-            scriptableExchangeData.SetScriptEventByName(StringLookup.GgJIlRi7fo(2918), StringLookup.GgJIlRi7fo(2946) + timeoutMS + StringLookup.GgJIlRi7fo(3040));
+            scriptableExchangeData.SetScriptEventByName(StringLookup.GetString(2918), StringLookup.GetString(2946) + timeoutMS + StringLookup.GetString(3040));
             if (!this.transport.AddExchange(parent, 51, new byte[] { (byte)2 }, new byte[] { (byte)2 }, true)) { return false; }
             scriptableExchangeData = (IScriptableExchangeData)parent.get_Items(parent.count - 1);
-            scriptableExchangeData.SetScriptEventByName(StringLookup.GgJIlRi7fo(3046), StringLookup.GgJIlRi7fo(3074));
+            scriptableExchangeData.SetScriptEventByName(StringLookup.GetString(3046), StringLookup.GetString(3074));
             return true;
         }
 
@@ -103,7 +103,7 @@ namespace EcuFlash
             if (!this.transport.AddExchange(parent, 49, new byte[] { (byte)1, GetByte(from, 2), GetByte(from, 1), GetByte(from, 0), GetByte(to, 2), GetByte(to, 1), GetByte(to, 0), GetByte(num, 3), GetByte(num, 2), GetByte(num, 1), GetByte(num, 0) }, new byte[] { (byte)1 }, false)) { return false; }
             if (!this.transport.AddExchange(parent, 51, new byte[] { (byte)1 }, new byte[] { (byte)1 }, true)) { return false; }
             IScriptableExchangeData scriptableExchangeData = (IScriptableExchangeData)parent.get_Items(parent.count - 1);
-            scriptableExchangeData.SetScriptEventByName(StringLookup.GgJIlRi7fo(3046), StringLookup.GgJIlRi7fo(3074));
+            scriptableExchangeData.SetScriptEventByName(StringLookup.GetString(3046), StringLookup.GetString(3074));
             return true;
         }
 
@@ -115,7 +115,7 @@ namespace EcuFlash
             {
                 return true;
             }
-            LogTrace(StringLookup.GgJIlRi7fo(3150));
+            LogTrace(StringLookup.GetString(3150));
             return false;
         }
 
@@ -124,7 +124,7 @@ namespace EcuFlash
             // The sum start + length is a uint and can wrap for very large values, which would
             // defeat this check.
             if (((Array)data).Length < start + length)
-                throw new Exception(StringLookup.GgJIlRi7fo(3184));
+                throw new Exception(StringLookup.GetString(3184));
             // The table is rebuilt on every call.
             uint[] numArray = new uint[256];
             for (uint index1 = 0; index1 < 256U; ++index1)

@@ -5,7 +5,6 @@ using CarExchangeProtocol;
 using ML2Mini;
 using ML2Mini.Properties;
 using CarExchangeStorageLib;
-using LLaEp3G7KmkMVMAFOx;
 
 namespace EcuProtocol
 {
@@ -221,8 +220,8 @@ namespace EcuProtocol
             // The request just added is the last item, so its script events must be set before
             // anything else is added.
             var flasher = (IScriptableExchangeData)storage.get_Items(storage.count - 1u);
-            flasher.SetScriptEventByName(StringLookup.GgJIlRi7fo(2918), StringLookup.GgJIlRi7fo(2946) + timeout + StringLookup.GgJIlRi7fo(3040));
-            flasher.SetScriptEventByName(StringLookup.GgJIlRi7fo(3282), StringLookup.GgJIlRi7fo(3316));
+            flasher.SetScriptEventByName(StringLookup.GetString(2918), StringLookup.GetString(2946) + timeout + StringLookup.GetString(3040));
+            flasher.SetScriptEventByName(StringLookup.GetString(3282), StringLookup.GetString(3316));
 
             // SID 51 is added as a scriptable exchange right after the erase, with its own script
             // event.
@@ -238,7 +237,7 @@ namespace EcuProtocol
             }
 
             flasher = (IScriptableExchangeData)storage.get_Items(storage.count - 1u);
-            flasher.SetScriptEventByName(StringLookup.GgJIlRi7fo(3046), StringLookup.GgJIlRi7fo(3350));
+            flasher.SetScriptEventByName(StringLookup.GetString(3046), StringLookup.GetString(3350));
             return true;
         }
 
@@ -289,8 +288,8 @@ namespace EcuProtocol
             }
 
             var flasher = (IScriptableExchangeData)storage.get_Items(storage.count - 1u);
-            flasher.SetScriptEventByName(StringLookup.GgJIlRi7fo(2918), StringLookup.GgJIlRi7fo(2946) + timeout + StringLookup.GgJIlRi7fo(3040));
-            flasher.SetScriptEventByName(StringLookup.GgJIlRi7fo(3046), StringLookup.GgJIlRi7fo(3350));
+            flasher.SetScriptEventByName(StringLookup.GetString(2918), StringLookup.GetString(2946) + timeout + StringLookup.GetString(3040));
+            flasher.SetScriptEventByName(StringLookup.GetString(3046), StringLookup.GetString(3350));
             return true;
         }
 
@@ -396,7 +395,7 @@ namespace EcuProtocol
                 return true;
             }
 
-            Trace.WriteLine(StringLookup.GgJIlRi7fo(3150));
+            Trace.WriteLine(StringLookup.GetString(3150));
             return false;
         }
     }
