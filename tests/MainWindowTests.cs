@@ -89,7 +89,7 @@ namespace ML2Mini.Tests
         [Fact]
         public void FaultHandlerShowsAnUnhandledException()
         {
-            Launcher.FaultHandler.SsZ0uoWzL9hdG();
+            Launcher.FaultHandler.Install();
             Ui.Answer("OK");
             Application.OnThreadException(new IOException("adapter lost"));
             Assert.Contains("adapter lost", Ui.Message);

@@ -15,17 +15,17 @@ namespace Launcher
         static void Main()
         {
             // The static constructor makes the same call before Main runs.
-            ShellHost.kLjw4iIsCLsZtxc4lksN0j();
+            ShellHost.Initialize();
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             // This is called before the main form is created and run.
-            FaultHandler.SsZ0uoWzL9hdG();
+            FaultHandler.Install();
             Application.Run(new ML2Mini.ML2Mini());
         }
 
         static AppStartup()
         {
-            ShellHost.kLjw4iIsCLsZtxc4lksN0j();
+            ShellHost.Initialize();
         }
     }
 }

@@ -13,7 +13,7 @@ namespace Launcher
     {
         // Installs the handling of unhandled exceptions, of the form's thread and of any other,
         // which shows the error in a message box.
-        internal static void SsZ0uoWzL9hdG()
+        internal static void Install()
         {
             Application.ThreadException += (sender, e) => ShowFault(e.Exception);
             AppDomain.CurrentDomain.UnhandledException += (sender, e) => ShowFault(e.ExceptionObject as Exception);

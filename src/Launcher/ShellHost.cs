@@ -4,7 +4,7 @@ namespace Launcher
 {
     internal static class ShellHost
     {
-        internal static void kLjw4iIsCLsZtxc4lksN0j()
+        internal static void Initialize()
         {
         }
     }
