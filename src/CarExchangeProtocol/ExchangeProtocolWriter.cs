@@ -47,23 +47,23 @@ namespace CarExchangeProtocol
             // skips it and only the data area and config block are written.
             if (DialogResult.Yes != answer)  
             {
-                if (!AppendNewExchange(ref exchanges, data, variables))
+                if (!AppendProgramArea(ref exchanges, data, variables))
                 {
                     return false;
                 }
             }
             
-            return AppendSecondaryExchange(ref exchanges, data, variables);
+            return AppendDataArea(ref exchanges, data, variables);
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public bool AppendNewExchange(ref List<IExchangeStorage> exchanges, byte[] data, object variables)
+        public bool AppendProgramArea(ref List<IExchangeStorage> exchanges, byte[] data, object variables)
         {
             IExchangeStorage storage = new CoExchangeStorageClass();
             exchanges.Add(storage);
             // The storage is already in the list when this fails, so a false result can leave a
             // partly built storage queued.
-            if (!GXP1umqLh2(storage, ExchangeChannel.Program, 15000))
+            if (!EraseArea(storage, ExchangeChannel.Program, 15000))
             {
                 return false;
             }
@@ -73,11 +73,11 @@ namespace CarExchangeProtocol
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public bool AppendSecondaryExchange(ref List<IExchangeStorage> exchanges, byte[] data, object variables)
+        public bool AppendDataArea(ref List<IExchangeStorage> exchanges, byte[] data, object variables)
         {
             IExchangeStorage storage = new CoExchangeStorageClass();
             exchanges.Add(storage);
-            if (!GXP1umqLh2(storage, ExchangeChannel.Data, 15000))
+            if (!EraseArea(storage, ExchangeChannel.Data, 15000))
             {
                 return false;
             }
@@ -99,7 +99,7 @@ namespace CarExchangeProtocol
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private bool GXP1umqLh2(IExchangeStorage storage, ExchangeChannel channel, double timeout)
+        private bool EraseArea(IExchangeStorage storage, ExchangeChannel channel, double timeout)
         {
             // The area's erase: one request carrying the channel byte, answered with the same byte,
             // whose script event waits up to timeout.
@@ -168,7 +168,7 @@ namespace CarExchangeProtocol
                     Array.Copy(source, position + sourceOffset, request, 5, chunk);
                     // The CRC is seeded with the service byte 0x34 so it covers the service
                     // identifier as well as the request body.
-                    crc = ComputeCrc((UInt16)0xFFFF, new byte[] { 0x34 }, 1, 0);
+                    crc = ComputeCrc(0xFFFF, new byte[] { 0x34 }, 1, 0);
                     // The last two bytes are the CRC slot and are left out; the result is inverted
                     // by the 0xFFFF final XOR.
                     crc = ComputeCrc(crc, request, request.Length - 2, 0xFFFF);
@@ -190,11 +190,11 @@ namespace CarExchangeProtocol
         {
             // Two 0x31 requests are queued in this order; the second one's answer is checked and
             // receives the script event below.
-            if (!transport.AddExchange(storage, 0x31, new byte[] { 0x82, 0x00 }, new byte[] { 0x82, 0x01 }, false))
+            if (!transport.AddExchange(storage, 0x31, new byte[] { (byte)ExchangeChannel.Program, 0x00 }, new byte[] { (byte)ExchangeChannel.Program, 0x01 }, false))
             {
                 return false;
             }
-            if (!transport.AddExchange(storage, 0x31, new byte[] { 0x82, 0x01 }, new byte[0], true))
+            if (!transport.AddExchange(storage, 0x31, new byte[] { (byte)ExchangeChannel.Program, 0x01 }, new byte[0], true))
             {
                 return false;
             }
