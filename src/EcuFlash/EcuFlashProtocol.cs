@@ -47,12 +47,12 @@ namespace EcuFlash
             if (!this.IsValidRange(from, to)) { return false; }
             // Addresses go out as three big-endian bytes, so anything above 0xFFFFFF would be cut
             // off. IsValidRange caps them far lower.
-            if (!this.transport.AddExchange(parent, 49, new byte[] { (byte)2, GetByte(from, 2), GetByte(from, 1), GetByte(from, 0), GetByte(to, 2), GetByte(to, 1), GetByte(to, 0) }, new byte[] { (byte)2 }, true)) { return false; }
+            if (!this.transport.AddExchange(parent, 49, new byte[] { 2, GetByte(from, 2), GetByte(from, 1), GetByte(from, 0), GetByte(to, 2), GetByte(to, 1), GetByte(to, 0) }, new byte[] { 2 }, true)) { return false; }
             // The script event attaches to the step just appended, so it must follow the transport
             // call that added it.
             IScriptableExchangeData scriptableExchangeData = (IScriptableExchangeData)parent.get_Items(parent.count - 1);
             scriptableExchangeData.SetScriptEventByName(StringLookup.GetString(2918), StringLookup.GetString(2946) + timeoutMS + StringLookup.GetString(3040));
-            if (!this.transport.AddExchange(parent, 51, new byte[] { (byte)2 }, new byte[] { (byte)2 }, true)) { return false; }
+            if (!this.transport.AddExchange(parent, 51, new byte[] { 2 }, new byte[] { 2 }, true)) { return false; }
             scriptableExchangeData = (IScriptableExchangeData)parent.get_Items(parent.count - 1);
             scriptableExchangeData.SetScriptEventByName(StringLookup.GetString(3046), StringLookup.GetString(3074));
             return true;
@@ -73,11 +73,11 @@ namespace EcuFlash
         GetByte(from, 2),
         GetByte(from, 1),
         GetByte(from, 0),
-        (byte) 0,
+        0,
         GetByte(length, 2),
         GetByte(length, 1),
         GetByte(length, 0)
-      }, new byte[] { (byte)254 }, false)) { return false; }
+      }, new byte[] { 254 }, false)) { return false; }
             int index = 0;
             while (index < length)
             {
@@ -98,10 +98,10 @@ namespace EcuFlash
             if (!this.IsValidRange(from, to)) { return false; }
             // The checksum covers the same inclusive length, starting at dataStart in the file
             // data.
-            uint num = ComputeCrc32(fileData, dataStart, to - from + 1U);
+            uint crc = ComputeCrc32(fileData, dataStart, to - from + 1U);
             // The CRC is sent most significant byte first, after the two three-byte addresses.
-            if (!this.transport.AddExchange(parent, 49, new byte[] { (byte)1, GetByte(from, 2), GetByte(from, 1), GetByte(from, 0), GetByte(to, 2), GetByte(to, 1), GetByte(to, 0), GetByte(num, 3), GetByte(num, 2), GetByte(num, 1), GetByte(num, 0) }, new byte[] { (byte)1 }, false)) { return false; }
-            if (!this.transport.AddExchange(parent, 51, new byte[] { (byte)1 }, new byte[] { (byte)1 }, true)) { return false; }
+            if (!this.transport.AddExchange(parent, 49, new byte[] { 1, GetByte(from, 2), GetByte(from, 1), GetByte(from, 0), GetByte(to, 2), GetByte(to, 1), GetByte(to, 0), GetByte(crc, 3), GetByte(crc, 2), GetByte(crc, 1), GetByte(crc, 0) }, new byte[] { 1 }, false)) { return false; }
+            if (!this.transport.AddExchange(parent, 51, new byte[] { 1 }, new byte[] { 1 }, true)) { return false; }
             IScriptableExchangeData scriptableExchangeData = (IScriptableExchangeData)parent.get_Items(parent.count - 1);
             scriptableExchangeData.SetScriptEventByName(StringLookup.GetString(3046), StringLookup.GetString(3074));
             return true;
@@ -126,20 +126,20 @@ namespace EcuFlash
             if (((Array)data).Length < start + length)
                 throw new Exception(StringLookup.GetString(3184));
             // The table is rebuilt on every call.
-            uint[] numArray = new uint[256];
-            for (uint index1 = 0; index1 < 256U; ++index1)
+            uint[] table = new uint[256];
+            for (uint entry = 0; entry < 256U; ++entry)
             {
-                uint num1 = index1;
-                for (byte index2 = 8; index2 > 0; --index2)
-                    num1 = (num1 & 1U) != 1U ? num1 >> 1 : num1 >> 1 ^ 3988292384U;
-                numArray[index1] = num1;
+                uint value = entry;
+                for (byte bit = 8; bit > 0; --bit)
+                    value = (value & 1U) != 1U ? value >> 1 : value >> 1 ^ 3988292384U;
+                table[entry] = value;
             }
             // The register starts at all ones and is inverted at the end, as standard CRC-32
             // requires.
-            uint num = uint.MaxValue;
+            uint crc = uint.MaxValue;
             for (uint index = 0; index < length; ++index)
-                num = num >> 8 ^ numArray[((byte[])data)[start + index] ^ num & (uint)byte.MaxValue];
-            return ~num;
+                crc = crc >> 8 ^ table[((byte[])data)[start + index] ^ crc & byte.MaxValue];
+            return ~crc;
         }
 
         private static void LogTrace(string message)
