@@ -28,28 +28,21 @@ namespace EcuProtocol
                 return false;
             }
 
-            bool flash;
             // Each variant erases and writes the same flash addresses but in its own order, and
             // some variants add an extra region.
             switch (ecuType)
             {
                 case ECUType.ME17_9_7_VAZ:
-                    flash = GenerateVazSequence(ref storages, data);
-                    break;
+                    return GenerateVazSequence(ref storages, data);
                 case ECUType.ME17_9_7_UAZ_M_E3:
-                    flash = GenerateUazM_E3Sequence(ref storages, data);
-                    break;
+                    return GenerateUazM_E3Sequence(ref storages, data);
                 case ECUType.ME17_9_7_UAZ_ME_E3:
-                    flash = GenerateUazME_E3Sequence(ref storages, data);
-                    break;
+                    return GenerateUazME_E3Sequence(ref storages, data);
                 case ECUType.ME17_9_7_UAZ_M_ME_E4:
-                    flash = GenerateUazM_ME_E4Sequence(ref storages, data);
-                    break;
+                    return GenerateUazM_ME_E4Sequence(ref storages, data);
                 default:
                     return false;
             }
-
-            return flash;
         }
 
         private bool GenerateVazSequence(ref List<IExchangeStorage> storages, byte[] data)
@@ -219,9 +212,9 @@ namespace EcuProtocol
 
             // The request just added is the last item, so its script events must be set before
             // anything else is added.
-            var flasher = (IScriptableExchangeData)storage.get_Items(storage.count - 1u);
-            flasher.SetScriptEventByName(StringLookup.GetString(2918), StringLookup.GetString(2946) + timeout + StringLookup.GetString(3040));
-            flasher.SetScriptEventByName(StringLookup.GetString(3282), StringLookup.GetString(3316));
+            var item = (IScriptableExchangeData)storage.get_Items(storage.count - 1u);
+            item.SetScriptEventByName(StringLookup.GetString(2918), StringLookup.GetString(2946) + timeout + StringLookup.GetString(3040));
+            item.SetScriptEventByName(StringLookup.GetString(3282), StringLookup.GetString(3316));
 
             // SID 51 is added as a scriptable exchange right after the erase, with its own script
             // event.
@@ -236,8 +229,8 @@ namespace EcuProtocol
                 return false;
             }
 
-            flasher = (IScriptableExchangeData)storage.get_Items(storage.count - 1u);
-            flasher.SetScriptEventByName(StringLookup.GetString(3046), StringLookup.GetString(3350));
+            item = (IScriptableExchangeData)storage.get_Items(storage.count - 1u);
+            item.SetScriptEventByName(StringLookup.GetString(3046), StringLookup.GetString(3350));
             return true;
         }
 
@@ -287,9 +280,9 @@ namespace EcuProtocol
                 return false;
             }
 
-            var flasher = (IScriptableExchangeData)storage.get_Items(storage.count - 1u);
-            flasher.SetScriptEventByName(StringLookup.GetString(2918), StringLookup.GetString(2946) + timeout + StringLookup.GetString(3040));
-            flasher.SetScriptEventByName(StringLookup.GetString(3046), StringLookup.GetString(3350));
+            var item = (IScriptableExchangeData)storage.get_Items(storage.count - 1u);
+            item.SetScriptEventByName(StringLookup.GetString(2918), StringLookup.GetString(2946) + timeout + StringLookup.GetString(3040));
+            item.SetScriptEventByName(StringLookup.GetString(3046), StringLookup.GetString(3350));
             return true;
         }
 
