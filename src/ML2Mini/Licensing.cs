@@ -2,9 +2,6 @@ using ML2Mini;
 using System;
 using System.Windows.Forms;
 using System.Drawing;
-using System.Linq;
-using System.Linq.Expressions;
-using System.Reflection.Emit;
 using ServiceAPILib;
 using System.ComponentModel;
 
@@ -30,8 +27,6 @@ namespace ML2Mini
         private TabPage licenseTabPage;
         private TabPage settingsTabPage;
         private LinkLabel saveLogLinkLabel;
-
-        private static Converter<byte, string> byteToHexConverter;
 
 		public Licensing()
 		{
@@ -101,15 +96,9 @@ namespace ML2Mini
 			}
 			if (showSerial)
 			{
-				// The converter is created once and kept in a static field shared by all
-				// instances.
-				if (byteToHexConverter == null)
-				{
-					byteToHexConverter = new Converter<byte, string>(ByteToHex);
-				}
 				// Each serial byte becomes two uppercase hex digits, so bytes 0x0A, 0xFF give
 				// "0AFF". With an update index of 3 the text is "0AFF - 3".
-				serialLabel.Text = string.Join(string.Empty, Array.ConvertAll<byte, string>((byte[])senselock.deviceSerial, byteToHexConverter)) + updateIndexText;
+				serialLabel.Text = string.Join(string.Empty, Array.ConvertAll((byte[])senselock.deviceSerial, ByteToHex)) + updateIndexText;
 			}
 			else
 			{
@@ -131,9 +120,9 @@ namespace ML2Mini
 			}
 			// The clipboard text has the form "Serial : <hex serial> <name>". Any update index
 			// suffix shown in the label is kept.
-			string str = (string)("Serial : " + serialLabel.Text + " " + "Nordwind");
-			Clipboard.SetText(str);
-			MessageBox.Show("Serial'i kopyalayin. Sonra bu mail adresine yapityp gonderin: mail : destek@nordwind.example " + str);
+			string serialText = "Serial : " + serialLabel.Text + " " + "Nordwind";
+			Clipboard.SetText(serialText);
+			MessageBox.Show("Serial'i kopyalayin. Sonra bu mail adresine yapityp gonderin: mail : destek@nordwind.example " + serialText);
 		}
 
 		/// <summary>
@@ -233,7 +222,7 @@ namespace ML2Mini
 			if (DialogResult.OK == logSaveFileDialog.ShowDialog())
 			{
 				logHelper = new ServiceAPILib.CoLogHelperClass();
-				((ServiceAPILib.ILogHelper)logHelper).ExportToFile(logSaveFileDialog.FileName);
+				logHelper.ExportToFile(logSaveFileDialog.FileName);
 			}
 		}
 

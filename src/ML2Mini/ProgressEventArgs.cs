@@ -1,8 +1,4 @@
 using System;
-using System.Windows.Forms;
-
-using CarAPILib;
-using CarExchangeStorageLib;
 
 namespace ML2Mini
 {
